@@ -312,7 +312,7 @@ namespace XtremLight
                 ModeFlyout.Hide();
 
                 ModeFormResult? result =
-                    await ModeFormDialog.ShowAsync(Root, "Nouveau mode", ViewModel.NewModeDraft(), editing: false);
+                    await ModeFormDialog.ShowAsync(Root, "Nouveau mode", ViewModel.NewModeDraft(), allowDelete: false);
                 // A null result or a result without a draft means the dialog was cancelled.
                 if (result?.Draft is null) return;
 
@@ -366,7 +366,7 @@ namespace XtremLight
                 if (draft is null) return;
 
                 ModeFormResult? result =
-                    await ModeFormDialog.ShowAsync(Root, "Modifier le mode", draft, editing: true);
+                    await ModeFormDialog.ShowAsync(Root, "Modifier le mode", draft, allowDelete: true);
                 if (result is null) return;
 
                 // A delete request takes priority over any draft the dialog returns.

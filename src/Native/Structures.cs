@@ -48,6 +48,38 @@ internal struct PathSource
     public uint StatusFlags;
 }
 
+/// <summary>
+/// Only the adapter and the target id are read; the fixed Size pads the rest of the 48 bytes.
+/// </summary>
+[StructLayout(LayoutKind.Sequential, Pack = 4, Size = 48)]
+internal struct PathTarget
+{
+    public Luid AdapterId;
+    public uint Id;
+}
+
+// 84 octets : en-tête, puis le nom GDI de la source.
+[StructLayout(LayoutKind.Sequential, Pack = 4, CharSet = CharSet.Unicode)]
+internal struct SourceName
+{
+    public DeviceHeader Header;
+    [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)] public string? GdiDeviceName;
+}
+
+// 420 octets : en-tête, technologie de sortie, nom convivial et chemin du moniteur.
+[StructLayout(LayoutKind.Sequential, Pack = 4, CharSet = CharSet.Unicode)]
+internal struct TargetName
+{
+    public DeviceHeader Header;
+    public uint Flags;
+    public uint OutputTechnology;
+    public ushort EdidManufactureId;
+    public ushort EdidProductCodeId;
+    public uint ConnectorInstance;
+    [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 64)] public string? FriendlyName;
+    [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 128)] public string? DevicePath;
+}
+
 // 64 octets, kind à 0, id à 4.
 [StructLayout(LayoutKind.Sequential, Size = 64)]
 internal struct ModeInfo
