@@ -1,4 +1,5 @@
 using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
 using Microsoft.Extensions.Logging;
 using XtremLight.Models;
 using XtremLight.Services;
@@ -30,6 +31,8 @@ internal sealed class TestMachine
     [ModuleInitializer]
     internal static void StartRun()
     {
+        // GetFolderPath gives "" for a folder that does not exist yet.
+        Directory.CreateDirectory(Root);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Root);
         RuntimeHelpers.RunClassConstructor(typeof(AppTrace).TypeHandle);
     }
@@ -41,6 +44,8 @@ internal sealed class TestMachine
         ScreensFile = Path.Combine(Data, "screens.txt");
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Data);
         Environment.SetEnvironmentVariable("XTREMLIGHT_SCREENS", ScreensFile);
+        // The native stand-in reads the process environment, which .NET does not write through.
+        setenv("XTREMLIGHT_SCREENS", ScreensFile, 1);
         File.WriteAllLines(ScreensFile, screens);
     }
 
@@ -81,6 +86,9 @@ internal sealed class TestMachine
         var line = File.ReadAllLines(path).LastOrDefault(item => item.Contains(wanted + "\t", StringComparison.Ordinal) && item.EndsWith("shown=1", StringComparison.Ordinal));
         return line is null ? null : int.Parse(line.Split('\t')[2]["alpha=".Length..]);
     }
+
+    [DllImport("libc")]
+    private static extern int setenv(string name, string value, int overwrite);
 
     /// <summary>Waits, at most five seconds, for a result that a background push brings.</summary>
     public static void Until(Func<bool> seen)
