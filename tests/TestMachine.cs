@@ -1,6 +1,7 @@
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using Microsoft.Extensions.Logging;
+using Microsoft.UI.Dispatching;
 using XtremLight.Models;
 using XtremLight.Services;
 using XtremLight.ViewModels;
@@ -13,7 +14,7 @@ namespace XtremLight.Tests;
 /// A simulated machine for one test: its own LocalApplicationData (XDG_DATA_HOME) and a screens
 /// file for the stand-ins of stubs/ (XTREMLIGHT_SCREENS).
 /// </summary>
-internal sealed class TestMachine
+internal sealed class TestMachine : IDisposable
 {
     public const string Internal = "gdi=\\\\.\\DISPLAY1\tbounds=0,0,1920,1080\tprimary=1\tname=Sharp LQ156\tpath=\\\\?\\DISPLAY#SHP14C9#4&1a2b&0&UID8388688#{e6f07b5f-ee97-4a90-b076-33f57bf4eaa7}\ttech=0x80000000\twmi=DISPLAY\\SHP14C9\\4&1a2b&0&UID8388688_0\twmilevel=40";
     public const string External = "gdi=\\\\.\\DISPLAY2\tbounds=1920,0,2560,1440\tname=DELL U2720Q\tpath=\\\\?\\DISPLAY#DELA0F1#5&2b3c&0&UID4353#{e6f07b5f-ee97-4a90-b076-33f57bf4eaa7}\ttech=10\tddc=0,60,100";
@@ -54,6 +55,26 @@ internal sealed class TestMachine
     public string SettingsFile => Path.Combine(Data, "XtremLight", "settings.json");
     public string ErrorLog => Path.Combine(Data, "XtremLight", "logs", "xtrem-light.log");
 
+    private readonly List<MainViewModel> _launched = [];
+
+    /// <summary>What MainWindow does once loaded: the clock, then the first reading.</summary>
+    public async Task<MainViewModel> Launch()
+    {
+        var viewModel = NewViewModel();
+        _launched.Add(viewModel);
+        viewModel.AttachUi(DispatcherQueue.GetForCurrentThread());
+        await viewModel.InitializeAsync();
+        return viewModel;
+    }
+
+    /// <summary>Quits every launched app, as the tray's "Quitter" does.</summary>
+    public void Dispose()
+    {
+        foreach (var viewModel in _launched) viewModel.Shutdown();
+    }
+
+    public LightSettings Saved() => new LightSettingsStore().Load();
+
     /// <summary>The view model as src/AppHost.cs composes it, with the file logger.</summary>
     public MainViewModel NewViewModel()
     {
@@ -91,13 +112,13 @@ internal sealed class TestMachine
     private static extern int setenv(string name, string value, int overwrite);
 
     /// <summary>Waits, at most five seconds, for a result that a background push brings.</summary>
-    public static void Until(Func<bool> seen)
+    public static async Task Until(Func<bool> seen)
     {
         var deadline = DateTime.UtcNow.AddSeconds(5);
         while (!seen())
         {
             if (DateTime.UtcNow > deadline) Assert.Fail("Résultat attendu non vu en 5 s.");
-            Thread.Sleep(20);
+            await Task.Delay(20);
         }
     }
 }
