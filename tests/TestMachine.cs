@@ -111,13 +111,13 @@ internal sealed class TestMachine : IDisposable
     [DllImport("libc")]
     private static extern int setenv(string name, string value, int overwrite);
 
-    /// <summary>Waits, at most five seconds, for a result that a background push brings.</summary>
-    public static async Task Until(Func<bool> seen)
+    /// <summary>Waits, for a bounded time, for a result that a background push brings.</summary>
+    public static async Task Until(Func<bool> seen, int seconds = 5)
     {
-        var deadline = DateTime.UtcNow.AddSeconds(5);
+        var deadline = DateTime.UtcNow.AddSeconds(seconds);
         while (!seen())
         {
-            if (DateTime.UtcNow > deadline) Assert.Fail("Résultat attendu non vu en 5 s.");
+            if (DateTime.UtcNow > deadline) Assert.Fail($"Résultat attendu non vu en {seconds} s.");
             await Task.Delay(20);
         }
     }
