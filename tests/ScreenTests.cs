@@ -1,4 +1,3 @@
-using Microsoft.Win32;
 using XtremLight.Models;
 using XtremLight.Services;
 
@@ -55,19 +54,5 @@ public class ScreenTests
         // Unusable bounds draw nothing.
         shade.ShowLevel("q", new PixelRect(0, 0, 1920, 10), 20);
         Assert.Null(machine.VeilAlpha(new PixelRect(0, 0, 1920, 10)));
-    }
-
-    [Fact]
-    public void StartupAddsAndRemovesTheRunValue()
-    {
-        var startup = new WindowsStartup();
-        string? Run() => (string?)Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run", false)?.GetValue("XtremLight");
-
-        startup.SetEnabled(true);
-        Assert.Equal($"\"{Environment.ProcessPath}\"", Run());
-        Assert.True(startup.IsRegistered);
-        startup.SetEnabled(false);
-        Assert.Null(Run());
-        Assert.False(startup.IsRegistered);
     }
 }

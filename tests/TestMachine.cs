@@ -24,7 +24,7 @@ internal sealed class TestMachine : IDisposable
     public static readonly PixelRect ExternalBounds = new(1920, 0, 2560, 1440);
     public static readonly PixelRect ProjectorBounds = new(-1280, 0, 1280, 1024);
 
-    private static readonly string Root = Path.Combine(Path.GetTempPath(), "xtremlight-tests-" + Environment.ProcessId);
+    private static readonly string Root = Path.Combine(AppContext.BaseDirectory, "machines");
 
     /// <summary>AppTrace fixes its file at first use: the root of the whole run.</summary>
     public static readonly string TraceFile = Path.Combine(Root, "XtremLight", "logs", "trace.log");
@@ -32,7 +32,8 @@ internal sealed class TestMachine : IDisposable
     [ModuleInitializer]
     internal static void StartRun()
     {
-        // GetFolderPath gives "" for a folder that does not exist yet.
+        // Each run starts from nothing; GetFolderPath gives "" for a folder that does not exist yet.
+        if (Directory.Exists(Root)) Directory.Delete(Root, true);
         Directory.CreateDirectory(Root);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Root);
         RuntimeHelpers.RunClassConstructor(typeof(AppTrace).TypeHandle);
