@@ -1,8 +1,8 @@
 /*
  * Stand-in for the Windows display, DDC/CI and window calls that src/Native/DisplaySurface.cs and
  * src/Services/ShadeOverlay.cs make through user32, dxva2, gdi32 and kernel32. The test build
- * compiles it once for each of those names (libuser32.dll.so, ...), the names .NET looks for on
- * Linux.
+ * compiles it once and copies it under each of those names (libuser32.dll.so, ...), the names
+ * .NET looks for on Linux.
  *
  * The screens are simulated from the text file named by XTREMLIGHT_SCREENS, read afresh on every
  * call: one screen a line, tab-separated key=value fields (blank lines and '#' lines are skipped):
