@@ -92,8 +92,9 @@ internal sealed class ShadeOverlay : IDisposable
     private void Present(string id, PixelRect bounds, byte alpha, string reason)
     {
         ObjectDisposedException.ThrowIf(_disposed, this);
-        // Unusable bounds or alpha 0 leave any existing veil exactly as it is.
-        if (!bounds.IsUsable || alpha == 0) return;
+        // Unusable bounds leave any existing veil exactly as it is; alpha 0 hides it.
+        if (!bounds.IsUsable) return;
+        if (alpha == 0) { Hide(id); return; }
         AppTrace.Step($"Voile {id} {reason} alpha={alpha} zone={bounds.X},{bounds.Y} {bounds.Width}x{bounds.Height}");
         EnsureClass();
         if (!_windows.TryGetValue(id, out var hwnd) || hwnd == 0)
