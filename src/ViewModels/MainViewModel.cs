@@ -89,7 +89,7 @@ public sealed partial class MainViewModel : ObservableObject
     {
         try
         {
-            IsBusy = true;
+            IsBusy = true; ClearStatus();
             AppTrace.Step("Initialize début");
             var hadFile = _store.Exists;
             AppTrace.Step("Réglages existants=" + hadFile);
@@ -124,7 +124,7 @@ public sealed partial class MainViewModel : ObservableObject
             AppTrace.Step("Plannings");
             RebuildScheduleRows(); await ApplyDueScheduleAsync();
             AppTrace.Step("Initialize fin");
-            if (Panels.Count == 0) Report("Aucun écran détecté.", true); else ClearStatus();
+            if (Panels.Count == 0) Report("Aucun écran détecté.", true);
             Save();
         }
         catch (Exception ex) { AppTrace.Step("Initialize exception " + ex); _logger.LogError(ex, "Lecture des écrans impossible."); Report("Impossible de lire les écrans.", true); }
@@ -136,14 +136,14 @@ public sealed partial class MainViewModel : ObservableObject
         if (IsBusy) return;
         try
         {
-            IsBusy = true;
+            IsBusy = true; ClearStatus();
             Save();
             // Layers are hidden before rebinding because the screen set may change; the push
             // redraws them.
             _shade.HideAll();
             Bind(await Task.Run(_catalog.Reload));
             await PushAsync(Panels.ToList());
-            if (Panels.Count == 0) Report("Aucun écran détecté.", true); else ClearStatus();
+            if (Panels.Count == 0) Report("Aucun écran détecté.", true);
         }
         catch (Exception ex) { _logger.LogError(ex, "Actualisation impossible."); Report("Impossible d'actualiser les écrans.", true); }
         finally { IsBusy = false; }
