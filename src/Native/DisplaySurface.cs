@@ -154,7 +154,8 @@ internal static class DisplaySurface
         AppTrace.Step($"QueryDisplayConfig résultat={status}");
         if (status == BufferTooSmall)
         {
-            // Le nombre de chemins change entre le dénombrement et l'interrogation : on retente une fois avec les chiffres à jour.
+            // Le nombre de chemins change entre le dénombrement et l'interrogation : on redemande les tailles et on retente une fois.
+            GetDisplayConfigBufferSizes(ActiveOnly, out pathCount, out modeCount);
             pathBuffer = new PathInfo[pathCount];
             modeBuffer = new ModeInfo[Math.Max(modeCount, 1u)];
             status = QueryDisplayConfig(ActiveOnly, ref pathCount, pathBuffer, ref modeCount, modeBuffer, 0);
