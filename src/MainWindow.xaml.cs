@@ -46,7 +46,7 @@ namespace XtremLight
             ViewModel = viewModel;
             InitializeComponent();
             AppTrace.Step("MainWindow XAML prêt");
-            Title = "Xtrem Light";
+            Title = AppInfo.ProductName;
 
             ConfigureWindow();
 
@@ -77,7 +77,7 @@ namespace XtremLight
 
         public MainViewModel ViewModel { get; }
 
-        public string VersionLabel => "Xtrem Light 0.2.11";
+        public string VersionLabel => $"{AppInfo.ProductName} {AppInfo.Version}";
 
         // Fonctions appelées par les {x:Bind} du XAML.
         public InfoBarSeverity SeverityOf(bool isError) =>
