@@ -226,11 +226,11 @@ namespace XtremLight
                 x = Math.Max(area.WorkArea.X, area.WorkArea.X + area.WorkArea.Width - width);
             }
 
-            var rest = AppWindow.Size;
+            var size = AppWindow.Size;
             // Changes under 4 px are ignored. This avoids a resize loop, since each MoveAndResize
             // raises SizeChanged again.
             if (_placed
-                && Math.Abs(rest.Width - width) < 4 && Math.Abs(rest.Height - height) < 4
+                && Math.Abs(size.Width - width) < 4 && Math.Abs(size.Height - height) < 4
                 && Math.Abs(pos.X - x) < 4 && Math.Abs(pos.Y - y) < 4)
             {
                 return;
@@ -491,10 +491,10 @@ namespace XtremLight
             nint hwnd = WindowNative.GetWindowHandle(this);
             int dark = 1;
             // The returned HRESULTs are only logged, and a failure leaves the default frame.
-            int d1 = DwmSetWindowAttribute(hwnd, 20, ref dark, Marshal.SizeOf<int>());
-            AppTrace.Step($"DWM 20 = {d1}");
-            int d2 = DwmSetWindowAttribute(hwnd, 19, ref dark, Marshal.SizeOf<int>());
-            AppTrace.Step($"DWM 19 = {d2}");
+            int darkResult = DwmSetWindowAttribute(hwnd, 20, ref dark, Marshal.SizeOf<int>());
+            AppTrace.Step($"DWM 20 = {darkResult}");
+            int legacyDarkResult = DwmSetWindowAttribute(hwnd, 19, ref dark, Marshal.SizeOf<int>());
+            AppTrace.Step($"DWM 19 = {legacyDarkResult}");
 
             Color ardoise = Color.FromArgb(0xFF, 0x20, 0x20, 0x20);
             Color arete = Color.FromArgb(0xFF, 0x33, 0x33, 0x33);

@@ -8,6 +8,6 @@ namespace XtremLight.Models;
 public readonly record struct PixelRect(int X, int Y, int Width, int Height)
 {
     /// <summary>Faux sous vingt pixels de large ou de haut.</summary>
-    public bool IsUsable => Width >= LimitMinimum && Height >= LimitMinimum;
-    private const int LimitMinimum = 20;
+    public bool IsUsable => Width >= MinimumSide && Height >= MinimumSide;
+    private const int MinimumSide = 20;
 }

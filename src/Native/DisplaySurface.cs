@@ -335,7 +335,7 @@ internal static class DisplaySurface
     private static bool SetVcp(nint physical, uint value)
         => SetVCPFeature(physical, 16, value);
 
-    public static string Describe(AcquiredMonitor handle) => handle.Description;
+    public static string Describe(AcquiredMonitor monitor) => monitor.Description;
 
     /// <summary>
     /// Size must be the full length of the request struct being sent, which is why callers pass

@@ -123,11 +123,11 @@ internal static class ScheduleDialog
         }
 
         // Days are stored as DayOfWeek integers, so Sunday is 0 while the dialog lists it last.
-        var days2 = dayBoxes.Where(box => box.IsChecked == true).Select(box => (int)(DayOfWeek)box.Tag!).ToList();
+        var chosenDays = dayBoxes.Where(box => box.IsChecked == true).Select(box => (int)(DayOfWeek)box.Tag!).ToList();
         // Tous les jours cochés = liste vide, qui vaut tous les jours.
-        if (days2.Count == Week.Length)
+        if (chosenDays.Count == Week.Length)
         {
-            days2.Clear();
+            chosenDays.Clear();
         }
 
         return new LightSchedule
@@ -138,7 +138,7 @@ internal static class ScheduleDialog
             Hour = Read(hour, editing.Hour),
             Minute = Read(minute, editing.Minute),
             Level = (int)Math.Round(level.Value),
-            Days = days2,
+            Days = chosenDays,
             WholeGroup = whole.IsChecked == true,
             PanelIds = whole.IsChecked == true
                 ? []
