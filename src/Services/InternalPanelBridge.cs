@@ -1,5 +1,4 @@
 using System.Management;
-using System.Runtime.InteropServices;
 
 namespace XtremLight.Services;
 
